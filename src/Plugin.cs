@@ -105,14 +105,14 @@ public sealed class Plugin : BaseUnityPlugin
         {
             // Undoes any patches already applied so no partial set stays active, then rethrows so
             // the load failure is still reported.
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(Id);
             throw;
         }
     }
 
     private void OnDestroy()
     {
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(Id);
         if (prefabRoot) Destroy(prefabRoot);
         appearance?.Dispose();
         if (powerOnSound) Destroy(powerOnSound);
