@@ -65,7 +65,6 @@ public sealed class LoadTests : PluginTest
         Object.Destroy(Manager);
 
         Assert.Empty(PluginPatches());
-        Assert.False(prefab.transform.parent);
         Assert.False(prefab);
         Assert.False(mesh);
         Assert.False(icon);

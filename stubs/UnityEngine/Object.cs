@@ -24,6 +24,7 @@ public class Object
         if (obj is GameObject gameObject)
         {
             gameObject.transform.SetParent(null, true);
+            gameObject.transform.destroyed = true;
             foreach (var child in gameObject.transform.children.ToArray()) DestroyImmediate(child.gameObject);
             foreach (var component in gameObject.components.ToArray()) DestroyImmediate(component);
         }
