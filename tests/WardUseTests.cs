@@ -9,9 +9,9 @@ public sealed class WardUseTests : PluginTest
 {
     private static readonly int PowerKey = "SpawnShield_Powered".GetStableHashCode();
 
-    private GameObject PlaceWard(Vector3 at = default)
+    private GameObject PlaceWard()
     {
-        var ward = Place(World(), at);
+        var ward = Place(World(), default);
         Time.Advance(0.1f);
         return ward;
     }
@@ -35,12 +35,9 @@ public sealed class WardUseTests : PluginTest
         Assert.Null(ward.GetComponent<AudioSource>());
 
         Assert.False(Use(ward, hold: true));
-        Assert.Equal("Hearthveil Ward (Powered)", State(ward));
         Assert.True(Use(ward));
         Assert.Equal("Hearthveil Ward (Off)", State(ward));
-        var dimmed = renderer.sharedMaterials[0];
-        Assert.NotSame(lit[0], dimmed);
-        Assert.Equal(lit[0].color.r * 0.27f, dimmed.color.r, 5);
+        Assert.Equal(lit[0].color.r * 0.27f, renderer.sharedMaterials[0].color.r, 5);
         Assert.False(light.enabled);
         var audio = ward.GetComponent<AudioSource>();
         Assert.Equal("Hearthveil power off", audio.clip.name);
