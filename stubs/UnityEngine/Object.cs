@@ -204,7 +204,7 @@ internal static class Engine
     /// <summary>Awakes every component of an object active in the hierarchy, and of its children.</summary>
     internal static void Wake(GameObject gameObject)
     {
-        if (!gameObject.activeInHierarchy) return;
+        if (!gameObject || !gameObject.activeInHierarchy) return;
         foreach (var component in gameObject.components.ToArray())
         {
             if (component.awoken) continue;
