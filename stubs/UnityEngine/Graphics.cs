@@ -100,7 +100,7 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode;
         public Material[] sharedMaterials = [];
 
-        public Material sharedMaterial { get => sharedMaterials.FirstOrDefault(); set => sharedMaterials = [value]; }
+        public Material sharedMaterial { set => sharedMaterials = [value]; }
     }
 
     public sealed class MeshRenderer : Renderer { }
@@ -133,7 +133,6 @@ namespace UnityEngine
 
         public int width { get; internal set; }
         public int height { get; internal set; }
-        public bool isReadable { get; internal set; } = true;
     }
 
     public static class ImageConversion
@@ -147,7 +146,6 @@ namespace UnityEngine
                 return false;
             tex.width = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(16));
             tex.height = BinaryPrimitives.ReadInt32BigEndian(data.AsSpan(20));
-            tex.isReadable = !markNonReadable;
             return true;
         }
     }
@@ -155,9 +153,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private init; }
-        public Rect rect { get; private init; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
     }
 
     public enum LightType { Point = 2 }
