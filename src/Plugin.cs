@@ -272,11 +272,11 @@ public sealed class ShieldField : MonoBehaviour, Hoverable, Interactable
         // is skipped entirely.
         if (SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null)
         {
-            var modelPiece = transform.Find("Hearthveil model");
+            var modelPiece = transform.Find(WardAppearance.ModelName);
             if (modelPiece)
             {
                 modelRenderer = modelPiece.GetComponent<MeshRenderer>();
-                var glow = modelPiece.Find("Hearthveil glow");
+                var glow = modelPiece.Find(WardAppearance.GlowName);
                 if (glow) crystalLight = glow.GetComponent<Light>();
             }
             RefreshState();
