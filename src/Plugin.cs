@@ -234,12 +234,12 @@ public sealed class Plugin : BaseUnityPlugin
 public sealed class ShieldField : MonoBehaviour, Hoverable, Interactable
 {
     /// <summary>
-    /// This key name and the one hashed for WardHash must stay equal to the strings in
-    /// Plugin.PrefabName and the saved network data, or existing wards stop being recognised.
+    /// This key name must stay equal to the one in the saved network data, or existing wards lose
+    /// their power state.
     /// </summary>
     private static readonly int PowerKey = "SpawnShield_Powered".GetStableHashCode();
     private static readonly HashSet<ShieldField> PlacedWards = new HashSet<ShieldField>();
-    private static readonly int WardHash = "SpawnShield_Ward".GetStableHashCode();
+    private static readonly int WardHash = Plugin.PrefabName.GetStableHashCode();
     private const string PowerRpc = "SpawnShield_SetPower";
     private ZNetView view;
     private MeshRenderer modelRenderer;
